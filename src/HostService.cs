@@ -42,8 +42,8 @@ namespace HostService
         public void ConsoleStart(bool isImmediateStart, StreamDevices devices)
         {
             Devices = devices;
-            // OnStart receives the flag as bool.ToString() text, "True" or "False".
-            OnStart(new string[] { isImmediateStart.ToString() });
+            // OnStart receives the flag as the text "true" or "false".
+            OnStart(new string[] { isImmediateStart.ToString().ToLowerInvariant() });
         }
 
         public void ConsoleStop()
