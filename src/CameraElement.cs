@@ -1,4 +1,5 @@
 using System.Configuration;
+using System.Xml;
 
 namespace HostService
 {
@@ -9,6 +10,21 @@ namespace HostService
     /// </summary>
     public class CameraElement : ConfigurationElement
     {
+        /// <summary>
+        /// Mono's configuration reader does not refuse a missing required attribute itself.
+        /// </summary>
+        protected override void DeserializeElement(XmlReader reader, bool serializeCollectionKey)
+        {
+            foreach (PropertyInformation property in ElementInformation.Properties)
+            {
+                if (property.IsRequired && reader.GetAttribute(property.Name) == null)
+                {
+                    OnRequiredPropertyNotFound(property.Name);
+                }
+            }
+            base.DeserializeElement(reader, serializeCollectionKey);
+        }
+
         //Settings
         [ConfigurationProperty("deviceIndex", DefaultValue = 0, IsRequired = true, IsKey = true), IntegerValidator(MinValue = 0, MaxValue = 100)]
         public int DeviceIndex
