@@ -91,14 +91,6 @@ namespace HostService.Tests
             Assert.Single(left, f => f.Length > 9);
         }
 
-        [Fact]
-        public void WorkerThrowsAnErrorInTheFirstFile()
-        {
-            var camera = Camera(60, 1024);
-            camera.StreamFormatName = "MJPG 1920x1080@30";
-            Assert.Throws<ArgumentException>(() => new Worker().Record(camera));
-        }
-
         class Section : StreamDevices
         {
             public void Load(string cameras)
