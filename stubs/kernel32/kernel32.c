@@ -1,7 +1,7 @@
 /*
  * Stand-in for the three Windows console calls of kernel32 that Program declares, for Mono on
- * Linux, which finds this library as libkernel32.so beside HostService.exe through the dllmap
- * entries of HostService.exe.config.
+ * Linux, which finds this library as libkernel32.so beside HostService.exe ("kernel32.dll"
+ * through the dllmap of HostService.exe.config).
  *
  * AllocConsole fails when standard input is a terminal, as on Windows for a process that already
  * has a console, and succeeds otherwise, as in a service. SetConsoleCtrlHandler turns SIGINT into
