@@ -104,7 +104,8 @@ namespace HostService.Tests
         [Fact]
         public void CtrlCStopsEveryWorkerAndTheProgramStillWaitsForItsKey()
         {
-            using (var run = new ProgramRun().Start("mono HostService.exe /r", terminal: true))
+            // exec: a shell left between script and the program (dash) would itself die of Ctrl+C.
+            using (var run = new ProgramRun().Start("exec mono HostService.exe /r", terminal: true))
             {
                 run.WaitFor("press any key to stop.");
                 Thread.Sleep(500);
