@@ -79,8 +79,9 @@ namespace HostService
 
             // The option letter is the second character of the trimmed argument, and the first
             // character is not checked, so "/r" and "-r" both pick 'r'. Letters are case
-            // sensitive, and an unknown letter falls through to the device listing.
-            switch ((args?[0]).Trim()[1])
+            // sensitive, and an unknown letter, or an argument too short to hold one, falls through
+            // to the device listing.
+            switch ((args?[0]).Trim().PadRight(2)[1])
             {
                 case 'i':
                     Console.WriteLine("Installing service");

@@ -57,6 +57,7 @@ namespace HostService.Tests
         [Theory]
         [InlineData("/d")]
         [InlineData("/x")]
+        [InlineData("x")]
         public void DeviceListingGoesOnPastADeviceThatDoesNotAnswer(string option)
         {
             using (var run = new ProgramRun().Start("mono HostService.exe " + option))
