@@ -251,7 +251,7 @@ namespace HostService
                     {
                         // The entry is checked against the count rather than the listed keys, so
                         // device keys are assumed to run from 0 to Count-1.
-                        if (nVideoDeviceIndex < devList.VideoDevices.Count)
+                        if (nVideoDeviceIndex >= 0 && nVideoDeviceIndex < devList.VideoDevices.Count)
                         { break; }
                         else
                         {
@@ -281,7 +281,7 @@ namespace HostService
                     strUserInput = Console.ReadLine();
                     if (int.TryParse(strUserInput, out nAudioDeviceIndex))
                     {
-                        if (nAudioDeviceIndex < devList.AudioDevices.Count)
+                        if (nAudioDeviceIndex >= 0 && nAudioDeviceIndex < devList.AudioDevices.Count)
                         { break; }
                         else
                         {
@@ -377,7 +377,7 @@ namespace HostService
                     strUserInput = Console.ReadLine();
                     if (int.TryParse(strUserInput, out nStreamFormatIndex))
                     {
-                        if (nStreamFormatIndex >= streamInfos.Count)
+                        if (nStreamFormatIndex < 0 || nStreamFormatIndex >= streamInfos.Count)
                         {
                             Console.WriteLine();
                             Console.WriteLine("Selected stream vormat is incorrect. Please try again.");
