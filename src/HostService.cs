@@ -95,7 +95,7 @@ namespace HostService
                 }
 
                 // One worker per camera entry, in file order. An exception aborts the remaining
-                // cameras, while workers already started keep recording.
+                // cameras and stops the workers already started.
                 foreach (CameraElement camera in streamSettings.Cameras)
                 {
                     //Configure recording parameters
@@ -130,6 +130,7 @@ namespace HostService
             {
                 eventLog.WriteEntry(e.Message, EventLogEntryType.Error, 1);
                 LogManual.Fatal(e);
+                OnStop();
 
                 // In console mode the error is shown and the process exits with code 10. As a
                 // service the exception is rethrown so the start is reported as failed.
