@@ -113,7 +113,7 @@ namespace HostService
         }
 
 
-        [ConfigurationProperty("fileNamePattern", DefaultValue = "Rec_{0}.avi)", IsRequired = true)]
+        [ConfigurationProperty("fileNamePattern", DefaultValue = "Rec_{0}.avi", IsRequired = true)]
         public string FileNamePattern
         {
             get
