@@ -404,15 +404,20 @@ namespace HostService
                 // Argument order must match the constructor: video, audio, file, format index,
                 // format text, then compressors.
                 var cap = new CapturingProcessor(nVideoDeviceIndex, nAudioDeviceIndex, recFile, nStreamFormatIndex, strStreamFormat, videoCompressor, audioCompressor);
-                cap.Start();
+                try
+                {
+                    cap.Start();
 
-                Console.WriteLine();
-                Console.WriteLine("Recording ... Press any key to stop.");
-                Console.Read();
-
-                // cap is not held in RecService, so the console close handler never reaches it;
-                // only this call releases it.
-                cap.Dispose();
+                    Console.WriteLine();
+                    Console.WriteLine("Recording ... Press any key to stop.");
+                    Console.Read();
+                }
+                finally
+                {
+                    // cap is not held in RecService, so the console close handler never reaches it;
+                    // only this call releases it, also when an error ends the recording.
+                    cap.Dispose();
+                }
             }
             catch (Exception e)
             {
