@@ -81,7 +81,7 @@ namespace HostService
             // character is not checked, so "/r" and "-r" both pick 'r'. Letters are case
             // sensitive, and an unknown letter, or an argument too short to hold one, falls through
             // to the device listing.
-            switch ((args?[0]).Trim().PadRight(2)[1])
+            switch (args[0].Trim().PadRight(2)[1])
             {
                 case 'i':
                     Console.WriteLine("Installing service");
