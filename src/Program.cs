@@ -118,7 +118,7 @@ namespace HostService
                         // No saved install state is passed.
                         ti.Uninstall(null);
                     }
-                    Console.WriteLine("Service uninstalled", "Info");
+                    Console.WriteLine("Service uninstalled");
                     break;
                 case 'r':
                     Run(true);
